@@ -128,7 +128,7 @@ static uint8_t command(const uint8_t *cmd)
 {
     int boot = mode() == MODE_BOOT, hi_lo = (cmd[1] << 8) | cmd[2];
     uint8_t flash[BLOCK];
-    int idx;
+    int idx, fd;
 
     switch (cmd[0])
     {
@@ -161,9 +161,9 @@ static uint8_t command(const uint8_t *cmd)
     switch (cmd[0])
     {
     case 0x0E:                  /* erase: the whole flash reads 0xFF */
-        idx = key_open("spi", O_RDWR | O_CREAT | O_TRUNC);
-        close(idx);
-        return idx >= 0 ? DONE : FAIL;
+        fd = key_open("spi", O_RDWR | O_CREAT | O_TRUNC);
+        close(fd);
+        return fd >= 0 ? DONE : FAIL;
     case 0x01:
         key.page = hi_lo;
         key.selected = 'S';

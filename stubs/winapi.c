@@ -225,7 +225,7 @@ BOOL SetupDiEnumDeviceInterfaces(HANDLE set, void *info, const GUID *guid, DWORD
 BOOL SetupDiGetDeviceInterfaceDetailW(HANDLE set, SP_DEVICE_INTERFACE_DATA *data, void *detail, DWORD size, DWORD *required, void *info)
 {
     DWORD need = 4 + sizeof key_path * sizeof(WCHAR);
-    WCHAR *path = (WCHAR *)((uint8_t *)detail + 4);
+    WCHAR *path;
     size_t idx;
 
     if (required)
@@ -240,6 +240,7 @@ BOOL SetupDiGetDeviceInterfaceDetailW(HANDLE set, SP_DEVICE_INTERFACE_DATA *data
         errno = ERROR_INVALID_USER_BUFFER;
         return 0;
     }
+    path = (WCHAR *)((uint8_t *)detail + 4);
     for (idx = 0; idx < sizeof key_path; idx++)
         path[idx] = (uint8_t)key_path[idx];
     return 1;

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -55,15 +57,16 @@ namespace EP_USB_TEST.Tests
         }
 
         /// <summary>
-        /// Runs the form's messages until the message line shows expected, or a minute has passed.
+        /// Runs the form's messages until its update has ended, or a minute has passed; returns the message line.
         /// </summary>
-        protected static string WaitForMessage(Form form, string expected)
+        protected static string WaitForUpdate(Form form)
         {
+            Thread thread = (Thread)typeof(MainForm).GetField("m_thread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
             DateTime until = DateTime.Now.AddMinutes(1);
-            while (!Text(form, "label_Update_msg").Contains(expected) && DateTime.Now < until)
+            while (thread != null && thread.IsAlive && DateTime.Now < until)
             {
                 Application.DoEvents();
-                System.Threading.Thread.Sleep(20);
+                Thread.Sleep(20);
             }
             return Text(form, "label_Update_msg");
         }

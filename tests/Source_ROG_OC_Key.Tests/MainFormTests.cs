@@ -49,14 +49,17 @@ namespace EP_USB_TEST.Tests
             foreach (byte[] image in images)
                 rnd.NextBytes(image);
             for (int bank = 0; bank < 3; bank++)
+            {
                 WriteHex("BRIVERIA_OSD.H0" + bank, starts[bank], images[bank]);
+                File.WriteAllBytes(Path.Combine(m_strKey, "bank" + bank), Enumerable.Repeat((byte)0x5A, 0x10000).ToArray());
+            }
             File.WriteAllBytes("BRIVERIA_OSD.H03", images[3]);
 
             using (MainForm form = new MainForm())
             {
                 form.Show();
                 ((Button)form.Controls.Find("BTN_Update_Start", true)[0]).PerformClick();
-                Assert.Equal("ROG OC Key update finish, please remove USB", WaitForMessage(form, "finish"));
+                Assert.Equal("ROG OC Key update finish, please remove USB", WaitForUpdate(form));
             }
 
             for (int bank = 0; bank < 3; bank++)
@@ -65,8 +68,9 @@ namespace EP_USB_TEST.Tests
                 for (int idx = 0; idx < images[bank].Length; idx++)
                 {
                     int address = starts[bank] + idx;
-                    Assert.Equal(address >= 0x7000 && address < 0x8000 ? (byte)0xFF : images[bank][idx], key[address]);
+                    Assert.Equal(address >= 0x7000 && address < 0x8000 ? (byte)0x5A : images[bank][idx], key[address]);
                 }
+                Assert.Equal((byte)0x5A, key[((starts[bank] + images[bank].Length - 1) / 512 + 1) * 512]);
             }
             Assert.Equal(images[3], File.ReadAllBytes(Path.Combine(m_strKey, "spi")).Take(images[3].Length));
             Assert.Equal(new byte[] { 0xEC }, File.ReadAllBytes(Path.Combine(m_strKey, "mode")));
@@ -90,7 +94,7 @@ namespace EP_USB_TEST.Tests
             {
                 form.Show();
                 ((Button)form.Controls.Find("BTN_Update_Start", true)[0]).PerformClick();
-                Assert.Equal(expected, WaitForMessage(form, expected));
+                Assert.Equal(expected, WaitForUpdate(form));
             }
             Assert.False(File.Exists(Path.Combine(m_strKey, "bank0")));
         }

@@ -270,7 +270,7 @@ namespace EP_USB_TEST
                 this.Invoke(new UpBlockProgressDelegate(UpBlockProgressMax), new object[] { 300 });
 
                 //check file
-                for (BankID = 0; BankID < (2 + 1); BankID++)
+                for (BankID = 0; BankID < (2 + 1) && state; BankID++)
                 {
                     file_path = OSD_File_Name + ".H" + string.Format("{0:D02}", BankID);
 
@@ -394,6 +394,11 @@ namespace EP_USB_TEST
                                 }
                             } while (f_bootNewFw == false);
 
+                            if (state == false)
+                            {
+                                break;
+                            }
+
                         }
                         else
                         {
@@ -431,7 +436,7 @@ namespace EP_USB_TEST
                         }
 
                         this.Invoke(new UpBlockProgressDelegate(UpBlockProgressMax), new object[] { EndIndex + 30 });
-                        for (idx2 = StartIndex; idx2 <= EndIndex; idx2++)
+                        for (idx2 = StartIndex; idx2 <= (m_u16EndAddress[BankID] / 512) && state; idx2++)
                         {
                             if ((idx2 >= BeginIndexForSet) && (idx2 <= EndIndexForSet))
                             {

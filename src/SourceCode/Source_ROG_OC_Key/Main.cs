@@ -253,7 +253,7 @@ namespace EP_USB_TEST
                 ushort[] m_u16EndAddress = new ushort[3];
 
                 byte ack = 0;
-                byte[] powerData = new byte[6];
+                byte[] powerData = new byte[MAX_CMD_FRAME];
                 byte[] rbuf = new byte[512 + 1];
                 byte[] wbuf = new byte[512];
                 bool status, status2;
@@ -633,7 +633,7 @@ namespace EP_USB_TEST
                 string file_path = "";
                 string strMsg = "";
                 byte ack = 0;
-                byte[] powerData = new byte[6];
+                byte[] powerData = new byte[MAX_CMD_FRAME];
                 byte[] rbuf = new byte[512 + 1];
                 byte[] wbuf = new byte[512];
 
@@ -672,7 +672,7 @@ namespace EP_USB_TEST
                 if (Flash_Size != 0)
                 {
 
-                    xdata = new byte[Flash_Size + 0x200];
+                    xdata = new byte[Flash_Size + size];
                     long ccc = 0;
                     while (ccc < Flash_Size)
                     {
@@ -748,9 +748,9 @@ namespace EP_USB_TEST
 
                     for (idx = 0; idx < AddrsCnt; idx++)
                     {
-                        for (idx5 = 0; idx5 < (512); idx5++)
+                        for (idx5 = 0; idx5 < size; idx5++)
                         {
-                            wbuf[idx5] = xdata[(idx * 512) + idx5];
+                            wbuf[idx5] = xdata[(idx * size) + idx5];
                         }
 
                         powerData[0] = 0x01;
@@ -821,7 +821,7 @@ namespace EP_USB_TEST
                             return;
                         }
 
-                        for (idx5 = 0; idx5 < (512); idx5++)
+                        for (idx5 = 0; idx5 < size; idx5++)
                         {
                             if (wbuf[idx5] != rbuf[idx5 + 1])
                             {

@@ -242,7 +242,7 @@ namespace EP_USB_TEST
                 ushort EndIndexForSet = 0x3F;
                 ushort BeginIndexForSet = 0x38;
 
-                UInt16 u16EndAddress = 0;
+                UInt16 u16BlockAddress = 0;
                 string strMsg;
                 string OSD_File_Name = BRIVERIA_OSD_File_Name;
                 string file_path;
@@ -442,15 +442,15 @@ namespace EP_USB_TEST
                             {
                                 continue;
                             }
-                            u16EndAddress = (UInt16)(idx2 * 512);
+                            u16BlockAddress = (UInt16)(idx2 * 512);
 
-                            Array.Copy(xdata, u16EndAddress, wbuf, 0, 512);
+                            Array.Copy(xdata, u16BlockAddress, wbuf, 0, 512);
 
                             this.Invoke(new UpBlockProgressDelegate(UpBlockProgress), new object[] { idx2 });
 
                             powerData[0] = 0xAA;
-                            powerData[1] = (byte)(u16EndAddress >> 8);
-                            powerData[2] = (byte)u16EndAddress;
+                            powerData[1] = (byte)(u16BlockAddress >> 8);
+                            powerData[2] = (byte)u16BlockAddress;
                             powerData[3] = 0;
                             powerData[4] = 0;
                             powerData[5] = 0;
@@ -463,13 +463,13 @@ namespace EP_USB_TEST
                                 break;
                             }
 
-                            strMsg = string.Format("ROG OC Key update - [{0:D}] {1:D03}", (BankID + 1), u16EndAddress / 512);
+                            strMsg = string.Format("ROG OC Key update - [{0:D}] {1:D03}", (BankID + 1), u16BlockAddress / 512);
                             this.Invoke(new UpBlockMsgDelegate(UpBlockMsg), new object[] { strMsg, Color.Gray });
 
                             status = m_usb.WriteBlock(wbuf, ref powerData, ref ack);
                             if (status == false)
                             {
-                                strMsg = string.Format("ROG OC Key update - [{0:D}] WBlock FAIL - B{1:D} Addr 0x{2:X4}", (BankID + 1), BankID, u16EndAddress);
+                                strMsg = string.Format("ROG OC Key update - [{0:D}] WBlock FAIL - B{1:D} Addr 0x{2:X4}", (BankID + 1), BankID, u16BlockAddress);
                                 this.Invoke(new UpBlockMsgDelegate(UpBlockMsg), new object[] { strMsg, Color.Red });
                                 state = false;
                                 break;
@@ -478,7 +478,7 @@ namespace EP_USB_TEST
                             status2 = m_usb.ReadBlock(ref rbuf, ref powerData, ref ack);
                             if (status2 == false)
                             {
-                                strMsg = string.Format("ROG OC Key update - [{0:D}] RBlock FAIL - B{1:D} Addr 0x{2:X4}", (BankID + 1), BankID, u16EndAddress);
+                                strMsg = string.Format("ROG OC Key update - [{0:D}] RBlock FAIL - B{1:D} Addr 0x{2:X4}", (BankID + 1), BankID, u16BlockAddress);
                                 this.Invoke(new UpBlockMsgDelegate(UpBlockMsg), new object[] { strMsg, Color.Red });
                                 state = false;
                                 break;
@@ -488,7 +488,7 @@ namespace EP_USB_TEST
                             {
                                 if (wbuf[idx_check] != rbuf[idx_check + 1])
                                 {
-                                    strMsg = string.Format("ROG OC Key update - [{0:D}] VF FAIL - B{1:D} Addr0x{2:X4},W=0x{3:X2} R=0x{4:X2}", (BankID + 1), BankID, (u16EndAddress + idx_check), (wbuf[idx_check]), rbuf[idx_check + 1]);
+                                    strMsg = string.Format("ROG OC Key update - [{0:D}] VF FAIL - B{1:D} Addr0x{2:X4},W=0x{3:X2} R=0x{4:X2}", (BankID + 1), BankID, (u16BlockAddress + idx_check), (wbuf[idx_check]), rbuf[idx_check + 1]);
                                     this.Invoke(new UpBlockMsgDelegate(UpBlockMsg), new object[] { strMsg, Color.Red });
                                     state = false;
                                     break;

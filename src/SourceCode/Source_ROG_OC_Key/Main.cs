@@ -112,8 +112,6 @@ namespace EP_USB_TEST
 
         private void OnUSBChanged(bool bEnable)
         {
-            string strMsg = string.Format(" ");
-
             if (!bEnable) // on remove
             {
                 f_gat_status = false;
@@ -914,7 +912,6 @@ namespace EP_USB_TEST
             ushort[] u16StartAddress = new ushort[1];
             ushort[] u16EndAddress = new ushort[1];
 
-            string OSD_File_Name = BRIVERIA_OSD_File_Name;
             string OSD_File_H_Name = BRIVERIA_OSD_File_Name + ".H00";
 
             if (File.Exists(OSD_File_H_Name) == true)
